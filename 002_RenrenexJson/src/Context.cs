@@ -11,14 +11,14 @@ namespace Renrenex.Json
 {
     public class Context
     {
-        public Context(Configuration configuration, Dictionary<string, object> routeData, Uri requestUri)
+        public Context(JsonApiSettings configuration, Dictionary<string, object> routeData, Uri requestUri)
         {
             Configuration = configuration;
             RouteData = routeData;
             RequestUri = requestUri;
         }
 
-        public Configuration Configuration { get; }
+        public JsonApiSettings Configuration { get; }
 
         public Dictionary<string, object> RouteData { get; }
 

@@ -19,5 +19,10 @@ namespace Renrenex.Json
         {
             writer.WriteValue(((decimal) value).ToString(CultureInfo.InvariantCulture));
         }
+
+        public override bool CanRead => false;
+
+        public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
+            => throw new NotSupportedException();
     }
 }

@@ -23,7 +23,7 @@ namespace Renrenex.Json
         /// <param name="meta">Additional meta data to add the document. </param>
         /// <param name="settings">Settings for serialization</param>
         /// <returns>Serialized json object.</returns>
-        public static JsonApiDocument ToJsonApiDocument(object value, Dictionary<string, object> meta, JsonApiSerializationSettings settings)
+        public static JsonApiDocument ToJsonApiDocument(this object value, Dictionary<string, object> meta, JsonApiSerializationSettings settings)
         {
             if (value == null) return null;
 

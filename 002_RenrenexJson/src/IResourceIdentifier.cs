@@ -1,0 +1,8 @@
+namespace Renrenex.Json
+{
+    public interface IResourceIdentifier
+    {
+        string Id { get; }
+        string Type { get; }
+    }
+}

@@ -1,0 +1,25 @@
+using System;
+using System.Collections.Concurrent;
+
+namespace Renrenex.Json
+{
+    /// <summary>
+    /// Holds the registered mapping for each source and target type pair; registering a pair again
+    /// replaces its mapping.
+    /// </summary>
+    public static class ObjectSubsetMapper
+    {
+        private static readonly ConcurrentDictionary<(Type source, Type target), IObjectSubsetMapping> Mappings = new();
+
+        public static void Register<TSource, TTarget>(ObjectSubsetMapping<TSource, TTarget> mapping)
+            where TSource : class
+            where TTarget : class
+            => Mappings[(typeof(TSource), typeof(TTarget))] = mapping;
+
+        /// <summary>
+        /// Null when no mapping was registered for the pair.
+        /// </summary>
+        public static IObjectSubsetMapping Get(Type sourceType, Type targetType)
+            => Mappings.TryGetValue((sourceType, targetType), out var mapping) ? mapping : null;
+    }
+}
