@@ -52,7 +52,7 @@ namespace Renrenex.CloudPrint.Client.Backend.Controllers {
             // If discovery returns null, the endpoint is null and no usable URL is built. The
             // redirect URI must match the one sent in Callback exactly, or the token request is
             // rejected.
-            var authUrl = new RequestUrl((await AuthenticationHelper.DiscoverIdentityServerAsync(this._httpClientFactory.CreateClient(), this._cloudPrintClientOptions.AuthenticationApiUri))?.AuthorizationEndpoint)
+            var authUrl = new RequestUrl((await AuthenticationHelper.DiscoverIdentityServerAsync(this._httpClientFactory.CreateClient(), this._cloudPrintClientOptions.AuthenticationApiUri))?.AuthorizeEndpoint)
                 .CreateAuthorizeUrl(
                     clientId: AuthenticationHelper.ClientId,
                     responseType: OidcConstants.ResponseTypes.Code,
@@ -88,7 +88,7 @@ namespace Renrenex.CloudPrint.Client.Backend.Controllers {
                 "offline_access",
             };
 
-            var authUrl = new RequestUrl((await AuthenticationHelper.DiscoverIdentityServerAsync(this._httpClientFactory.CreateClient(), this._cloudPrintClientOptions.AuthenticationApiUri))?.AuthorizationEndpoint)
+            var authUrl = new RequestUrl((await AuthenticationHelper.DiscoverIdentityServerAsync(this._httpClientFactory.CreateClient(), this._cloudPrintClientOptions.AuthenticationApiUri))?.AuthorizeEndpoint)
                 .CreateAuthorizeUrl(
                     clientId: AuthenticationHelper.ClientId,
                     responseType: OidcConstants.ResponseTypes.Code,
@@ -109,7 +109,7 @@ namespace Renrenex.CloudPrint.Client.Backend.Controllers {
                 // token, which ClearTokens removes.
                 var authUrl = new RequestUrl(discovery?.EndSessionEndpoint)
                     .CreateEndSessionUrl(
-                        identityToken: this._accessTokenRepository.GetIdentityToken(),
+                        idTokenHint: this._accessTokenRepository.GetIdentityToken(),
                         postLogoutRedirectUri: this._cloudPrintClientOptions.CloudPrintBackendApiUrl + "/logged-out");
                 
                 // The order is: drop the live link, then clear the tokens, then open the browser.
