@@ -26,11 +26,10 @@ namespace Renrenex.Json
 
         #region Static
         /// <summary>
-        /// Shared across all builders and keyed only by type and field mode, so the first
-        /// strategy's member filter and setter rule win for that key; later strategies get the
-        /// cached list.
+        /// Shared across all builders and keyed by type, field mode and strategy type, so each
+        /// strategy's member filter and setter rule apply to its own list.
         /// </summary>
-        private static ConcurrentDictionary<(Type type, bool useFields), List<NameAndType>> ValidPropertiesCache { get; } = new ConcurrentDictionary<(Type type, bool useFields), List<NameAndType>>();
+        private static ConcurrentDictionary<(Type type, bool useFields, Type strategy), List<NameAndType>> ValidPropertiesCache { get; } = new ConcurrentDictionary<(Type type, bool useFields, Type strategy), List<NameAndType>>();
         #endregion
 
         /// <summary>
@@ -220,7 +219,7 @@ namespace Renrenex.Json
         {
             // Statics and members rejected by the strategy are dropped; in property mode a getter
             // is always required and a setter only when the strategy demands it.
-            return ValidPropertiesCache.GetOrAdd((type, useFields), key =>
+            return ValidPropertiesCache.GetOrAdd((type, useFields, strategy.GetType()), key =>
                 key.useFields ?
                 key.type.GetRuntimeFields().Where(x => !x.IsStatic).Where(strategy.ExtraMemberFilter).Select(x => new NameAndType(x.Name, x.FieldType)).ToList() :
                 key.type.GetRuntimeProperties().Where(x => !x.IsStatic()).Where(strategy.ExtraMemberFilter).Where(x => x.GetMethod != null && (strategy.RequiresSetter == false || x.SetMethod != null)).Select(x => new NameAndType(x.Name, x.PropertyType)).ToList()

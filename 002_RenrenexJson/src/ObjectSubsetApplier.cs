@@ -110,9 +110,9 @@ namespace Renrenex.Json
 					PropertyInfo listProperty = ReflectionHelper.GetRunTimePropertyCaseInsensitive(subset.FullType, relationshipKey);
 					Type childType = ReflectionHelper.GetSingularType(listProperty.PropertyType);
 					// Looks for a key named after the child type, for example "OrderLineId" for
-					// OrderLine. The fallback reads "Id" from the parent type, not the child.
+					// OrderLine, and falls back to the child's "Id".
 					PropertyInfo childKeyProperty = ReflectionHelper.GetRunTimePropertyCaseInsensitive(childType, childType.Name + "Id")
-					                                ?? ReflectionHelper.GetRunTimePropertyCaseInsensitive(subset.FullType, "Id");
+					                                ?? ReflectionHelper.GetRunTimePropertyCaseInsensitive(childType, "Id");
 
 					Type listType = listProperty.PropertyType;
 
