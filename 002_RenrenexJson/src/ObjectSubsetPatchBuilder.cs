@@ -36,7 +36,7 @@ namespace Renrenex.Json
                 return null;
 
             // ALWAYS include the PK in the patch for PATCH operations
-            var idPropName = ObjectSubsetBuilderHelper.GetIdPropertyName(typeof(T));
+            var idPropName = ResourceHelper.GetIdProperty(typeof(T))?.Name;
             // The key is copied from the after snapshot, so a PATCH body always names its target
             // even when the key is unchanged.
             if (idPropName != null && afterSubset.Attributes.TryGetValue(idPropName, out var idValue))
