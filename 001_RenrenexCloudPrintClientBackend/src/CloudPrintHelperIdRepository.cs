@@ -63,11 +63,10 @@ public class CloudPrintHelperIdRepository
                 _logger.LogInformation("Found printHelperId file, attempting to load into memory");
                 try
                 {
-                    // An empty file makes GetRange throw; the catch below logs it, and the method
-                    // then returns the new id without saving it.
+                    // An empty file gives null, which does not parse, so the new id is saved.
                     var readResults = File.ReadAllLines(path).ToList()
                         // Explicitly grab the first result. 
-                        .GetRange(0, 1).FirstOrDefault();
+                        .FirstOrDefault();
 
                     var didParseId = Guid.TryParse(readResults, out Guid fileHelperId);
 
