@@ -38,8 +38,6 @@ builder.Services.AddSingleton<SignalRClient>();
 
 var app = builder.Build();
 app.UseExceptionHandler("/Error");
-app.UseStaticFiles();
-app.UseRouting();
 app.MapControllers();
 app.MapRazorPages();
 app.Run();
