@@ -15,11 +15,5 @@ namespace Renrenex.Json
             where TSource : class
             where TTarget : class
             => Mappings[(typeof(TSource), typeof(TTarget))] = mapping;
-
-        /// <summary>
-        /// Null when no mapping was registered for the pair.
-        /// </summary>
-        public static IObjectSubsetMapping Get(Type sourceType, Type targetType)
-            => Mappings.TryGetValue((sourceType, targetType), out var mapping) ? mapping : null;
     }
 }

@@ -17,8 +17,6 @@ namespace Strilanc.Value
             HasValue = true;
         }
 
-        public static Maybe<T> NoValue => default;
-
         public bool HasValue { get; }
 
         public T Value => HasValue ? _value : throw new InvalidOperationException("No value");

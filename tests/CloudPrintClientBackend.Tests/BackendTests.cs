@@ -165,10 +165,13 @@ public class BackendTests : IClassFixture<CloudPrintSetup>
     [Fact]
     public async Task PagesRender()
     {
-        using var backend = await _setup.StartBackendAsync();
+        using var backend = await _setup.StartBackendAsync(authUrl: $"http://127.0.0.1:{RunningProgram.FreePort()}");
         Assert.Contains("Signed in", await backend.Client.GetStringAsync("Success"));
         Assert.Contains("Signed out", await backend.Client.GetStringAsync("LoggedOut"));
         Assert.Contains("Request ID", await backend.Client.GetStringAsync("Error"));
+        var login = await backend.Client.PostAsync("login", null);
+        Assert.Equal(HttpStatusCode.InternalServerError, login.StatusCode);
+        Assert.Contains("An error occurred", await login.Content.ReadAsStringAsync());
     }
 
     [Fact]

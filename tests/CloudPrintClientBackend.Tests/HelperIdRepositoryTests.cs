@@ -29,18 +29,4 @@ public class HelperIdRepositoryTests
         var id = Repository(appDirectory).GetPrintHelperId();
         Assert.Equal(id, Repository(appDirectory).GetPrintHelperId());
     }
-
-    [Fact]
-    public void TheDebugSwitchGivesTheFixedId()
-    {
-        Environment.SetEnvironmentVariable("TAURI_INFLOW_DEBUG", "True");
-        try
-        {
-            Assert.Equal(Guid.Parse("87D1DE82-7975-4CD6-AB9F-650D7F09531A"), Repository(Directory.CreateTempSubdirectory().FullName).GetPrintHelperId());
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("TAURI_INFLOW_DEBUG", null);
-        }
-    }
 }

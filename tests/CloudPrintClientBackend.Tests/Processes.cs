@@ -110,13 +110,13 @@ public sealed class CloudPrintSetup : IAsyncLifetime
     /// A backend of its own; apiUrl replaces the cloud print API address, withBrowser puts the
     /// browser stand-in on PATH.
     /// </summary>
-    public async Task<Backend> StartBackendAsync(string apiUrl = null, bool withBrowser = true)
+    public async Task<Backend> StartBackendAsync(string apiUrl = null, bool withBrowser = true, string authUrl = null)
     {
         var url = $"http://127.0.0.1:{RunningProgram.FreePort()}";
         var appDirectory = Directory.CreateTempSubdirectory("cloud-print-app").FullName;
         var path = withBrowser ? Path.Combine(RunningProgram.RepositoryRoot, "stubs/browser") + ":" + Environment.GetEnvironmentVariable("PATH") : "/nonexistent";
         var program = new RunningProgram(RunningProgram.BackendDll,
-            new[] { $"--AuthenticationApiUri={ServerUrl}", $"--CloudPrintApiUrl={apiUrl ?? ServerUrl}", $"--CloudPrintBackendApiUrl={url}" },
+            new[] { $"--AuthenticationApiUri={authUrl ?? ServerUrl}", $"--CloudPrintApiUrl={apiUrl ?? ServerUrl}", $"--CloudPrintBackendApiUrl={url}" },
             new Dictionary<string, string> { ["PATH"] = path, ["APP_DIR"] = appDirectory });
         await RunningProgram.WaitUntilAnswering(url + "/Success");
         return new Backend(program, new HttpClient { BaseAddress = new Uri(url) }, url, appDirectory);

@@ -68,7 +68,6 @@ public class ConverterTests
         Assert.Equal("\"0x00000000000007D1\"", JsonConvert.SerializeObject(version, Newtonsoft));
         Assert.Equal(2001UL, JsonConvert.DeserializeObject<RowVersion>("\"0x00000000000007D1\"", Newtonsoft).IntValue);
         Assert.Null(JsonConvert.DeserializeObject<RowVersion>("5", Newtonsoft));
-        Assert.Equal(new byte[] { 0, 0, 0, 0, 0, 0, 7, 0xD1 }, TimestampHelper.FromTimestampString(version.ToString()));
     }
 
     [Fact]

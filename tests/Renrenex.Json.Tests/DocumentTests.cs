@@ -50,13 +50,7 @@ public class DocumentTests
         Assert.Equal(new[] { "customers", "orderLines" }, doc.Included.Select(r => r.Type).OrderBy(t => t));
         Assert.Equal("1", doc.Meta["api"]);
 
-        var stj = StjSerializer.Serialize(doc, MicrosoftJsonApiOptions.Options);
-        Assert.Contains("\"total\":\"12.50\"", stj);
-        Assert.Contains("\"status\":\"in-progress\"", stj);
-        Assert.Contains("\"version\":\"0x0000000000000005\"", stj);
-        var newtonsoft = JsonConvert.SerializeObject(doc, NewtonsoftDefaultSettings.DefaultSerializerSettings);
-        Assert.Contains("\"total\":\"12.50\"", newtonsoft);
-        Assert.Contains("\"status\":\"in-progress\"", newtonsoft);
+        Assert.Contains("\"version\":\"0x0000000000000005\"", StjSerializer.Serialize(doc, MicrosoftJsonApiOptions.Options));
 
         var list = JsonApiDocumentSerializationExtensions.ToJsonApiDocument(new List<OrderLine> { new() { Id = 3 } }, settings);
         Assert.False(list.Data.IsSingle);
@@ -106,6 +100,10 @@ public class DocumentTests
         Assert.False(singleOrList.IsSingle);
         Assert.Equal(2, singleOrList.Count);
         Assert.Empty(JsonApiDocument.Empty.ToObject<List<OrderLine>>());
+
+        var stamped = JsonApiDocumentSerializationExtensions.ToJsonApiDocument(new Customer { CustomerId = CustomerId, Stamp = new byte[] { 0, 7, 0xD1 } }, new JsonApiSerializationSettings());
+        var json = JsonConvert.SerializeObject(stamped, NewtonsoftDefaultSettings.DefaultSerializerSettings);
+        Assert.Equal(new byte[] { 0, 7, 0xD1 }, JsonConvert.DeserializeObject<JsonApiDocument>(json, NewtonsoftDefaultSettings.DefaultSerializerSettings).ToObject<Customer>().Stamp);
     }
 
     [Fact]

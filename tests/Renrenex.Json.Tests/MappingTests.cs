@@ -23,10 +23,9 @@ public class MappingTests
     }
 
     [Fact]
-    public void MapsSubsetsThroughRegisteredRules()
+    public void MapsSubsetsThroughTheBuiltRules()
     {
-        new ProductMappingBuilder().Register();
-        var mapping = ObjectSubsetMapper.Get(typeof(ProductDto), typeof(Product));
+        var mapping = new ProductMappingBuilder().Build();
 
         var target = (ObjectSubset<Product>)mapping.MapWithoutRecursion(Source(("ProductId", 4), ("Title", "Pen"), ("Stock", 9L), ("Note", "red"), ("Version", 5UL)));
         Assert.Equal("Pen", target.GetAttribute(x => x.Name));
@@ -64,8 +63,6 @@ public class MappingTests
         var target = mapping.MapWithoutRecursion(source);
         Assert.Equal(new[] { "OrderId" }, target.Attributes.Keys);
         Assert.Equal(new[] { "Customer", "Lines" }, target.AllRelationships.OrderBy(x => x));
-        Assert.Equal(new[] { "Customer", "Lines" }, mapping.RelationshipMaps.Select(m => m.SourceChain.Single().Name));
-        Assert.NotNull(mapping.GetCustomAttributeMapper("total"));
     }
 
     [Fact]

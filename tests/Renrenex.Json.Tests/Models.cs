@@ -9,6 +9,7 @@ public class Customer
 {
     public Guid CustomerId { get; set; }
     public string Name { get; set; }
+    public byte[] Stamp { get; set; }
     public List<Order> Orders { get; set; }
 }
 

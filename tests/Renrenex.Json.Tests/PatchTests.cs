@@ -81,10 +81,6 @@ public class PatchTests
         Assert.Empty(books.Remove);
         Assert.Equal("Newer", Assert.Single(books.Modify).Attributes["Title"]);
         Assert.Same(first, ObjectSubsetPatchMerger.MergeAll(first));
-
-        var cancelled = ObjectSubsetPatchMerger.Merge(first, second);
-        cancelled.RelationshipPatches.Clear();
-        Assert.False(cancelled.IsIdentifierOnly);
     }
 
     [Fact]

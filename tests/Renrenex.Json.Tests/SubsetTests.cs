@@ -1,3 +1,4 @@
+using Renrenex.inFlow.Sdk;
 using Xunit;
 
 namespace Renrenex.Json.Tests;
@@ -45,6 +46,9 @@ public class SubsetTests
         var line = new OrderLine { Id = 4, Description = "Pen", Quantity = 2 };
         anonymous.Apply(line);
         Assert.Equal((4, "Ink", 2), (line.Id, line.Description, line.Quantity));
+        var row = new Order { Version = new RowVersion(5) };
+        Assert.False(ObjectSubsetBuilderHelper.FromAnonymous<Order>(new { Version = new RowVersion(5) }).ApplyAttributeOnly(row));
+        Assert.True(ObjectSubsetBuilderHelper.FromAnonymous<Order>(new { Version = new RowVersion(6) }).ApplyAttributeOnly(row));
         var many = ObjectSubsetBuilderHelper.FromAnonymouses<OrderLine>(new object[] { new { Id = 1 }, new { Id = 2, Quantity = 5 } }).ToList();
         Assert.Equal(new[] { (1, 0), (2, 5) }, many.ToObjects<OrderLine>().Select(l => (l.Id, l.Quantity)));
 

@@ -14,8 +14,7 @@ namespace Renrenex.CloudPrint.Client.Backend.Helpers {
         /// </summary>
         public static async Task<DiscoveryDocumentResponse> DiscoverIdentityServerAsync(HttpClient httpClient, string authority) {
             var discovery = await httpClient.GetDiscoveryDocumentAsync(new DiscoveryDocumentRequest {
-                Address = authority,
-                Policy = { RequireHttps = authority.StartsWith("https://", StringComparison.OrdinalIgnoreCase) }
+                Address = authority
             });
             return discovery.IsError ? null : discovery;
         }

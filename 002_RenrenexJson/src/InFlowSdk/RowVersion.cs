@@ -22,6 +22,10 @@ namespace Renrenex.inFlow.Sdk
 
         public ulong IntValue { get; }
 
+        public override bool Equals(object obj) => obj is RowVersion other && other.IntValue == IntValue;
+
+        public override int GetHashCode() => IntValue.GetHashCode();
+
         public override string ToString()
         {
             var bytes = new byte[8];
