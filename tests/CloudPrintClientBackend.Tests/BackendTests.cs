@@ -33,17 +33,6 @@ public class BackendTests : IClassFixture<CloudPrintSetup>
 
     private static int PdfCount() => Directory.Exists(PdfFolder) ? Directory.GetFiles(PdfFolder, "*.pdf").Length : 0;
 
-    private static bool WaitFor(Func<bool> condition, int seconds = 30)
-    {
-        var until = DateTime.UtcNow.AddSeconds(seconds);
-        while (DateTime.UtcNow < until)
-        {
-            if (condition()) return true;
-            Thread.Sleep(200);
-        }
-        return false;
-    }
-
     private Task<HttpResponseMessage> SubmitJobAsync() => _setup.ServerClient.PostAsync("test/print-jobs", new StringContent(
         JsonSerializer.Serialize(new { printer_name = "PDF", paper_name = "A4", landscape = false, copies = 1, file_data = TestImage.Base64Png }),
         System.Text.Encoding.UTF8, "application/json"));
@@ -89,7 +78,7 @@ public class BackendTests : IClassFixture<CloudPrintSetup>
         Assert.Equal(Environment.MachineName, report.GetProperty("print_host_name").GetString());
         Assert.False(string.IsNullOrEmpty(report.GetProperty("connection_id").GetString()));
         Assert.Contains(report.GetProperty("printers").EnumerateArray(), p => p.GetProperty("name").GetString() == "PDF");
-        Assert.True(WaitFor(() => PdfCount() > before), "the pending job did not come out of the PDF queue");
+        Assert.True(RunningProgram.WaitFor(() => PdfCount() > before), "the pending job did not come out of the PDF queue");
 
         Assert.Contains("Signed in", await backend.Client.GetStringAsync("callback?code=refused"));
     }
@@ -119,11 +108,11 @@ public class BackendTests : IClassFixture<CloudPrintSetup>
         var before = PdfCount();
         var submitted = JsonDocument.Parse(await (await SubmitJobAsync()).Content.ReadAsStringAsync()).RootElement;
         Assert.True(submitted.GetProperty("pushed_to").GetInt32() > 0);
-        Assert.True(WaitFor(() => PdfCount() > before), "the job did not come out of the PDF queue");
+        Assert.True(RunningProgram.WaitFor(() => PdfCount() > before), "the job did not come out of the PDF queue");
 
         var reportedAt = (await HostReportAsync(backend)).GetProperty("reported_at").GetDateTime();
         await _setup.ServerClient.PostAsync("test/get-printer-info", null);
-        Assert.True(WaitFor(() => HostReportAsync(backend).Result.GetProperty("reported_at").GetDateTime() > reportedAt), "no new printer report");
+        Assert.True(RunningProgram.WaitFor(() => HostReportAsync(backend).Result.GetProperty("reported_at").GetDateTime() > reportedAt), "no new printer report");
     }
 
     [Fact]

@@ -35,20 +35,27 @@ public sealed class RunningProgram : IDisposable
         _process.BeginErrorReadLine();
     }
 
-    public bool HasExited => _process.HasExited;
-
     public int WaitForExit(TimeSpan timeout) => _process.WaitForExit(timeout) ? _process.ExitCode : throw new TimeoutException("Process still running");
 
     /// <summary>
     /// Takes lines off the output until the wanted one; false when it did not come in time.
     /// </summary>
-    public bool WaitForLine(string line, int seconds = 30)
+    public bool WaitForLine(string line, int seconds = 30) => WaitFor(() =>
+    {
+        while (Output.TryDequeue(out var next))
+            if (next == line) return true;
+        return false;
+    }, seconds);
+
+    /// <summary>
+    /// Asks the condition again until it holds; false when it did not hold in time.
+    /// </summary>
+    public static bool WaitFor(Func<bool> condition, int seconds = 30)
     {
         var until = DateTime.UtcNow.AddSeconds(seconds);
         while (DateTime.UtcNow < until)
         {
-            while (Output.TryDequeue(out var next))
-                if (next == line) return true;
+            if (condition()) return true;
             Thread.Sleep(100);
         }
         return false;
