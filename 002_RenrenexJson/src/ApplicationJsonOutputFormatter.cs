@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
@@ -55,10 +56,14 @@ namespace Renrenex.Json
 
             using (var writer = context.WriterFactory(response.Body, Encoding.UTF8))
             {
-                using (var jsonWriter = new JsonTextWriter(writer))
+                // The JSON is built in memory first, so only asynchronous writes reach the body.
+                using (var buffer = new StringWriter())
+                using (var jsonWriter = new JsonTextWriter(buffer))
                 {
                     _serializer.Serialize(jsonWriter, context.Object);
-                    await jsonWriter.FlushAsync();
+                    jsonWriter.Flush();
+                    await writer.WriteAsync(buffer.ToString());
+                    await writer.FlushAsync();
                 }
             }
         }

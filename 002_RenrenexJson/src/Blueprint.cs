@@ -31,16 +31,16 @@ namespace Renrenex.Json
 		}
 
 		/// <summary>
-		/// The sets and dictionaries are copied shallowly, so the BlueprintRelationshipInfo
-		/// instances are shared with the source.
+		/// The sets and dictionaries are copied shallowly, with their comparers, so the
+		/// BlueprintRelationshipInfo instances are shared with the source.
 		/// </summary>
 		public Blueprint Clone() => new Blueprint
 		{
 			UseFields = UseFields,
-			AllAttributes = new HashSet<string>(AllAttributes),
-			IncludedAttributes = new HashSet<string>(IncludedAttributes),
-			AllRelationships = new Dictionary<string, BlueprintRelationshipInfo>(AllRelationships),
-			IncludedRelationships = new Dictionary<string, BlueprintRelationshipInfo>(IncludedRelationships)
+			AllAttributes = new HashSet<string>(AllAttributes, AllAttributes.Comparer),
+			IncludedAttributes = new HashSet<string>(IncludedAttributes, IncludedAttributes.Comparer),
+			AllRelationships = new Dictionary<string, BlueprintRelationshipInfo>(AllRelationships, AllRelationships.Comparer),
+			IncludedRelationships = new Dictionary<string, BlueprintRelationshipInfo>(IncludedRelationships, IncludedRelationships.Comparer)
 		};
 
 		/// <summary>

@@ -1,6 +1,6 @@
 /*
  * Holds the configuration, the route values and the request URI for one request, and derives from
- * that URI a base address with the path cleared.
+ * that URI a base address with the path, query and fragment cleared.
  */
 using System;
 using System.Collections.Generic;
@@ -31,6 +31,8 @@ namespace Renrenex.Json
                 // Remove any query/relative infos from the URI
                 UriBuilder uriBuilder = new UriBuilder(RequestUri);
                 uriBuilder.Path = null;
+                uriBuilder.Query = null;
+                uriBuilder.Fragment = null;
 
                 return uriBuilder.Uri.ToString();
             }

@@ -92,7 +92,8 @@ namespace Renrenex.Json
             if (ReflectionHelper.IsCollection(targetType))
             {
                 SingleOrList<IObjectSubset> returnValue = new SingleOrList<IObjectSubset>(false);
-                doc.Data.Select(x => constructedResources[x]).ForEach(x => returnValue.Add(x));
+                // Primary resources of unknown types were skipped, so they are left out here.
+                doc.Data.Where(constructedResources.ContainsKey).Select(x => constructedResources[x]).ForEach(x => returnValue.Add(x));
                 return returnValue;
             }
             else
@@ -134,8 +135,8 @@ namespace Renrenex.Json
 
             if (isGeneric && type.GetGenericTypeDefinition() == typeof(ObjectSubset<>))
             {
-                // Apply the single subset
-                return subset.First();
+                // Apply the single subset; an empty data section gives null
+                return subset?.First();
             }
             else if (isGeneric && type.GetGenericTypeDefinition() == typeof(SingleOrList<>))
             {
@@ -331,8 +332,16 @@ namespace Renrenex.Json
                         if (constructedSubsets.ContainsKey(resourceLink))
                             continue; // Avoid infinite recursions on self-references
 
-                        // Resource hasn't been materialized
-                        Type relationshipType = knownResourceTypeMapping[resourceLink.Type];
+                        // Resource hasn't been materialized. A link to a type that maps to no CLR
+                        // type, such as one under a key the model lacks, is handled like an unknown
+                        // resource above.
+                        if (!knownResourceTypeMapping.TryGetValue(resourceLink.Type, out Type relationshipType))
+                        {
+                            if (settings.UnknownResourceHandling == UnknownResourceTypeHandling.Throw)
+                                throw new UnknownResourceTypeException();
+
+                            continue;
+                        }
 
                         // Create the subset representation
                         Type linkedResourceGenericWrapperType = typeof(ObjectSubset<>).MakeGenericType(relationshipType);

@@ -29,11 +29,15 @@ namespace Renrenex.Json
 			if (reader.TokenType == JsonTokenType.Null)
 				return null;
 
+			// IObjectSubset itself names no resource type to build, so it can only be written
+			if (typeToConvert.IsInterface)
+				throw new NotSupportedException($"Deserialization of {typeToConvert} is not supported.");
+
 			// create instance
 			var rv = Activator.CreateInstance(typeToConvert) as IObjectSubset;
 
 			// parse into element
-			var document = JsonDocument.ParseValue(ref reader);
+			using var document = JsonDocument.ParseValue(ref reader);
 			var element = document.RootElement;
 
 			// parse the attributes

@@ -9,7 +9,7 @@ namespace Renrenex.Json
 	{
 		public override IDictionary Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
 		{
-			Type typeOfKey = null, typeOfValue = null;
+			Type typeOfKey = typeof(object), typeOfValue = typeof(object);
 			IDictionary dictionary;
 			if (typeToConvert.IsGenericType)
 			{
@@ -20,7 +20,7 @@ namespace Renrenex.Json
 			}
 			else
 				// non-generic dictionaries cannot be typed other than as IDictionary,
-				// so the requested type is created as is and its element types stay unknown.
+				// so the requested type is created as is and its keys and values are read as objects.
 				// this should really be a last resort. The ability to get element types is
 				// a limitation of .NET for non-generic collections.
 				dictionary = (IDictionary)Activator.CreateInstance(typeToConvert);

@@ -49,10 +49,10 @@ namespace Renrenex.Json
 				});
 			}
 
-			if (document == null) return null;
+			if (document == null) return await InputFormatterResult.SuccessAsync(null);
 
 			foreach (var kv in document.Meta ?? new Dictionary<string, object>())
-				context.HttpContext.Request.Headers.Add($"X-{kv.Key}", kv.Value?.ToString());
+				context.HttpContext.Request.Headers.Append($"X-{kv.Key}", kv.Value?.ToString());
 
 			if (targetType == typeof(JsonApiDocument)) return await InputFormatterResult.SuccessAsync(document);
 			if (targetType == typeof(List<Resource>)) return await InputFormatterResult.SuccessAsync(document.Data);

@@ -39,8 +39,8 @@ namespace Renrenex.Json
             {
                 var json = await reader.ReadToEndAsync();
                 var doc = JsonConvert.DeserializeObject<JsonApiDocument>(json, NewtonsoftDefaultSettings.DefaultSerializerSettings);
-                // A body of JSON null returns null rather than a formatter result.
-                if (doc == null) return null;
+                // A body of JSON null gives null, as an empty body does.
+                if (doc == null) return await InputFormatterResult.SuccessAsync(null);
 
                 if (targetType == typeof(JsonApiDocument)) return await InputFormatterResult.SuccessAsync(doc);
 

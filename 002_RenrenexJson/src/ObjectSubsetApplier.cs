@@ -146,10 +146,10 @@ namespace Renrenex.Json
 							Dictionary<object, object> originalChildrenDict = originalChildren.ToDictionary(x => childKeyProperty.GetValue(x));
 							foreach (IObjectSubset childValue in relationshipValue)
 							{
-								// The key is compared as it arrives, with no conversion, so a key
-								// of another boxed type, such as long against int, misses and
-								// creates a new child.
-								object key = childValue.Attributes.GetWithDefault(childKeyProperty.Name);
+								// The key is converted to the key property's type first, so a key of
+								// another numeric type, such as an int against a long key, still
+								// finds the existing child.
+								object key = ConvertId(childValue.Attributes.GetWithDefault(childKeyProperty.Name), childKeyProperty.PropertyType);
 
 								if (key != null && originalChildrenDict.ContainsKey(key))
 								{

@@ -293,9 +293,9 @@ namespace Renrenex.Json
                     // try to convert
                     try
                     {
-                        // For example, a long 5 becomes an int 5 for an int target, and "abc" for
-                        // an int target raises FormatException.
-                        target.Attributes[sourceAttribute.Key] = Convert.ChangeType(value, targetProp.PropertyType);
+                        // For example, a long 5 becomes an int 5 for an int or int? target, and "abc"
+                        // for an int target raises FormatException.
+                        target.Attributes[sourceAttribute.Key] = Convert.ChangeType(value, Nullable.GetUnderlyingType(targetProp.PropertyType) ?? targetProp.PropertyType);
                     }
                     catch (Exception ex) when (ex is InvalidCastException || ex is FormatException || ex is OverflowException)
                     {

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.Serialization;
+using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
@@ -60,7 +61,8 @@ namespace Renrenex.Json
                     .Select(x => x.Value)
                     .SingleOrDefault().ToCamelCase() ?? field.Name.ToCamelCase();
 
-                toret.Add(item, resultName);
+                // Members that share a value appear once per member, and the first one is kept.
+                toret.TryAdd(item, resultName);
             }
             return toret;
         }
@@ -82,7 +84,7 @@ namespace Renrenex.Json
                     // accepts it as a number.
                     if (int.TryParse(s, out var num))
                     {
-                        if (!Enum.IsDefined(typeof(T), num))
+                        if (!Enum.IsDefined(typeof(T), Enum.ToObject(typeof(T), num)))
                             throw new JsonException($"Error converting value {num} to type '{typeof(T)}'.");
 
                         return (T)Enum.Parse(typeof(T), FriendlyToNormalName(s));
@@ -94,7 +96,7 @@ namespace Renrenex.Json
                 {
                     // Undefined numbers are rejected here because the base converter would accept
                     // them.
-                    if (!Enum.IsDefined(typeof(T), reader.GetInt32()))
+                    if (!Enum.IsDefined(typeof(T), Enum.ToObject(typeof(T), reader.GetInt32())))
                         throw new InvalidOperationException($"Error converting value {reader.GetInt32() } to type '{typeof(T)}'.");
                 }
 
@@ -104,7 +106,7 @@ namespace Renrenex.Json
             {
                 // Every failure, including those from undefined numbers, surfaces as a
                 // JsonException.
-                throw new JsonException($"Error converting value {reader.GetString()} to type '{typeof(T)}'.", e);
+                throw new JsonException($"Error converting value {Encoding.UTF8.GetString(reader.ValueSpan)} to type '{typeof(T)}'.", e);
             }
         }
 

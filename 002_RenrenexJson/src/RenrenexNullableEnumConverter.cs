@@ -1,4 +1,5 @@
 using System;
+using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
@@ -30,7 +31,7 @@ namespace Renrenex.Json
             }
             catch (Exception e)
             {
-                throw new JsonException($"Error converting value {reader.GetString()} to type '{typeof(T)}'.", e);
+                throw new JsonException($"Error converting value {Encoding.UTF8.GetString(reader.ValueSpan)} to type '{typeof(T)}'.", e);
             }
         }
 

@@ -9,6 +9,8 @@ namespace Renrenex.Json.Tests;
 [Flags]
 public enum Sides { None = 0, Left = 1, Right = 2 }
 
+public enum Size { Small = 1, Medium = 2, Regular = 2 }
+
 public class ConverterTests
 {
     private static readonly JsonSerializerOptions Stj = MicrosoftJsonApiOptions.Options;
@@ -23,6 +25,7 @@ public class ConverterTests
         Assert.Equal(OrderStatus.Closed, StjSerializer.Deserialize<OrderStatus>("\"2\"", Stj));
         Assert.Equal(OrderStatus.InProgress, StjSerializer.Deserialize<OrderStatus>("1", Stj));
         Assert.Throws<System.Text.Json.JsonException>(() => StjSerializer.Deserialize<OrderStatus>("9", Stj));
+        Assert.Equal("\"small\"", StjSerializer.Serialize(Size.Small, Stj));
         Assert.Throws<System.Text.Json.JsonException>(() => StjSerializer.Deserialize<OrderStatus>("\"9\"", Stj));
         Assert.Null(StjSerializer.Deserialize<OrderStatus?>("\"\"", Stj));
         Assert.Equal("null", StjSerializer.Serialize<OrderStatus?>(null, Stj));

@@ -28,7 +28,8 @@ public class DocumentTests
     private const string OrderDocument = """
         {"data":{"id":"7","type":"orders","attributes":{"total":"12.50","status":"in-progress","version":"0x0000000000000005"},
           "relationships":{"customer":{"data":{"id":"0b8f5c4e-3f7a-4d55-9a34-6c1d2e7f8a90","type":"customers"}},
-                           "lines":{"data":[{"id":"1","type":"orderLines"},{"id":"2","type":"orderLines"}]}}},
+                           "lines":{"data":[{"id":"1","type":"orderLines"},{"id":"2","type":"orderLines"}]},
+                           "warehouse":{"data":{"id":"3","type":"warehouses"}}}},
          "included":[{"id":"0b8f5c4e-3f7a-4d55-9a34-6c1d2e7f8a90","type":"customers","attributes":{"name":"Ada"}},
                      {"id":"1","type":"orderLines","attributes":{"description":"Pen","quantity":2}},
                      {"id":"9","type":"unknownThings","attributes":{"x":1}}]}
@@ -100,6 +101,11 @@ public class DocumentTests
         Assert.False(singleOrList.IsSingle);
         Assert.Equal(2, singleOrList.Count);
         Assert.Empty(JsonApiDocument.Empty.ToObject<List<OrderLine>>());
+        Assert.Null(JsonApiDocument.Empty.ToObject<ObjectSubset<OrderLine>>());
+        var mixed = JsonConvert.DeserializeObject<JsonApiDocument>("""
+            {"data":[{"id":"1","type":"orderLines"},{"id":"5","type":"gadgets"}]}
+            """, NewtonsoftDefaultSettings.DefaultSerializerSettings);
+        Assert.Equal(new[] { 1 }, mixed.ToObject<List<OrderLine>>().Select(l => l.Id));
 
         var stamped = JsonApiDocumentSerializationExtensions.ToJsonApiDocument(new Customer { CustomerId = CustomerId, Stamp = new byte[] { 0, 7, 0xD1 } }, new JsonApiSerializationSettings());
         var json = JsonConvert.SerializeObject(stamped, NewtonsoftDefaultSettings.DefaultSerializerSettings);
@@ -145,7 +151,7 @@ public class DocumentTests
     [Fact]
     public void ContextBaseUriDropsThePath()
     {
-        var context = new Context(new JsonApiSettings(), new Dictionary<string, object>(), new Uri("https://api.example.test:8443/orders/7"));
+        var context = new Context(new JsonApiSettings(), new Dictionary<string, object>(), new Uri("https://api.example.test:8443/orders/7?page=2#top"));
         Assert.Equal("https://api.example.test:8443/", context.BaseUri);
     }
 }

@@ -19,6 +19,7 @@ public class FormatterTestController : ControllerBase
     [HttpPost("lines")]
     public IActionResult Post([FromBody] OrderLine line)
     {
+        if (line == null) return NoContent();
         MetadataHelper.AddMetadata(HttpContext, "Total", "1");
         line.Quantity++;
         return Ok(line);
@@ -102,5 +103,10 @@ public class FormatterTests
         Assert.Equal("application/json", response.Content.Headers.ContentType.MediaType);
         Assert.Equal(new[] { "1" }, response.Headers.GetValues("X-Total"));
         Assert.Equal("""{"id":3,"description":"Pen","quantity":2}""", await response.Content.ReadAsStringAsync());
+
+        var large = await client.SendAsync(Post(LineDocument.Replace("Pen", new string('p', 50_000)), "application/json"));
+        Assert.Equal(HttpStatusCode.OK, large.StatusCode);
+        Assert.Contains(new string('p', 50_000), await large.Content.ReadAsStringAsync());
+        Assert.Equal(HttpStatusCode.NoContent, (await client.SendAsync(Post("null", "application/json"))).StatusCode);
     }
 }

@@ -64,7 +64,7 @@ public class Product
 {
     public int ProductId { get; set; }
     public string Name { get; set; }
-    public int Stock { get; set; }
+    public int? Stock { get; set; }
     public string Note { get; set; }
     public RowVersion Version { get; set; }
     public string Code { get; set; }

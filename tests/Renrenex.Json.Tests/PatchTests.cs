@@ -124,5 +124,6 @@ public class PatchTests
         var list = StjSerializer.Deserialize<ObjectSubset<Order>>("""{"lines":[{"id":4}],"customer":{"customerId":"0b8f5c4e-3f7a-4d55-9a34-6c1d2e7f8a90"}}""", MicrosoftJsonApiOptions.Options);
         Assert.Equal(4, list.GetRelationshipList(x => x.Lines).Single().GetAttribute(x => x.Id));
         Assert.True(list.GetRelationship(x => x.Customer).IsIdentifierOnly);
+        Assert.Throws<NotSupportedException>(() => StjSerializer.Deserialize<IObjectSubset>("{}", MicrosoftJsonApiOptions.Options));
     }
 }

@@ -16,6 +16,16 @@ public class Book
     public string Title { get; set; }
 }
 
+public class Rack
+{
+    public List<Bin> Bins { get; set; }
+}
+
+public class Bin
+{
+    public long Id { get; set; }
+}
+
 public class SubsetTests
 {
     private static Order SampleOrder()
@@ -122,6 +132,16 @@ public class SubsetTests
 
         Assert.Same(book, shelf.Books[0]);
         Assert.Equal(new[] { (1, "New"), (3, null) }, shelf.Books.Select(b => (b.Id, b.Title)));
+
+        // A key of another numeric type still finds the existing child.
+        var bin = new Bin { Id = 5 };
+        var rack = new Rack { Bins = new List<Bin> { bin } };
+        var byInt = new ObjectSubset<Bin>();
+        byInt.SetAttribute("Id", 5);
+        var rackSubset = new ObjectSubset<Rack>();
+        rackSubset.SetRelationshipList(x => x.Bins, new[] { byInt });
+        rackSubset.Apply(rack);
+        Assert.Same(bin, rack.Bins.Single());
     }
 
     [Fact]
