@@ -150,9 +150,10 @@ namespace Renrenex.CloudPrint.Client.Backend.Controllers {
 
             var discovery = await AuthenticationHelper.DiscoverIdentityServerAsync(this._httpClientFactory.CreateClient(), this._cloudPrintClientOptions.AuthenticationApiUri);
             // The redirect URI and the code verifier must match the values used to build the
-            // authorize URL.
+            // authorize URL. Without discovery there is no token endpoint, and the request fails
+            // through the IsError branch.
             using var clientCredentialsTokenRequest = new AuthorizationCodeTokenRequest {
-                Address = discovery.TokenEndpoint,
+                Address = discovery?.TokenEndpoint,
                 ClientId = AuthenticationHelper.ClientId,
                 RedirectUri = this._cloudPrintClientOptions.CloudPrintBackendApiUrl + "/callback",
                 GrantType = OidcConstants.GrantTypes.AuthorizationCode,

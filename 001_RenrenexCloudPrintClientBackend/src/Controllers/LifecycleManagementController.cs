@@ -27,13 +27,13 @@ namespace Renrenex.CloudPrint.Client.Backend.Controllers {
 
         public LifecycleManagementController(ILogger<LifecycleManagementController> logger, SignalRClient signalRClient, 
             CloudPrintAccessTokenRepository accessTokenRepository, IOptions<CloudPrintClientOptions> cloudPrintClientOptions,
-            CloudPrintHelperIdRepository printHelperIdRepository, ConnectivityHelper connectivityHelper) {
+            CloudPrintHelperIdRepository printHelperIdRepository, ConnectivityHelper connectivityHelper, IHttpClientFactory httpClientFactory) {
             this._logger = logger;
             this._signalRClient = signalRClient;
             this._accessTokenRepository = accessTokenRepository;
             this._connectivityHelper = connectivityHelper;
             this._cloudPrintClientOptions = cloudPrintClientOptions.Value;
-            this._httpClient = new HttpClient();
+            this._httpClient = httpClientFactory.CreateClient();
         }
 
         [HttpPost("shutdown")]

@@ -225,8 +225,9 @@ public sealed class PrintLib
 			};
 
 			// The handler never sets HasMorePages, so a job is one page. Any error, including the
-			// OutOfMemoryException that Image.FromFile raises for an unreadable image, is only
-			// logged, so Print still returns true.
+			// OutOfMemoryException that Image.FromFile raises for an unreadable image, is logged,
+			// and Print then returns false.
+			var drawn = true;
 			printDocument.PrintPage += (object sender, PrintPageEventArgs e) =>
 			{
 				try
@@ -253,10 +254,12 @@ public sealed class PrintLib
 				catch (OutOfMemoryException ex)
 				{
 					logger.LogError(ex, "OOM Error printing");
+					drawn = false;
 				}
 				catch (Exception ex)
 				{
 					logger.LogError(ex, "Other Error printing");
+					drawn = false;
 				}
 			};
 			printDocument.QueryPageSettings += (object sender, QueryPageSettingsEventArgs e) =>
@@ -276,9 +279,9 @@ public sealed class PrintLib
 			printDocument.Print();
 			logger.LogInformation("Print job sent!");
 
-			// Reached whenever Print() does not throw, so true means the job was handed off, not
-			// that drawing succeeded.
-			return true;
+			// Reached whenever Print() does not throw, so the job was handed off; true means the
+			// page was drawn as well.
+			return drawn;
 		}
 	}
 
@@ -321,31 +324,40 @@ public sealed class PrintLib
 		// overwrite.
 		string tempFilePath = Path.GetTempFileName();
 
-		// Invalid base64 in FileData throws FormatException here, before anything reaches a
-		// printer.
-		await File.WriteAllBytesAsync(tempFilePath, Convert.FromBase64String(job.FileData));
-		logger.LogInformation("Successfully generated file");
-
-		// The call is synchronous, so the temp file stays in place while PrintPage loads it.
-		Print(new PrintOptions
-		{
-			Landscape = job.Landscape,
-			PaperName = job.PaperName,
-			PrinterName = job.PrinterName,
-			FilePath = tempFilePath,
-			Copies = job.Copies
-		}, logger);
-
+		bool printed;
 		try
 		{
-			// A failed delete is logged and ignored, so cleanup never fails the job.
-			File.Delete(tempFilePath);
+			// Invalid base64 in FileData throws FormatException here, before anything reaches a
+			// printer.
+			await File.WriteAllBytesAsync(tempFilePath, Convert.FromBase64String(job.FileData));
+			logger.LogInformation("Successfully generated file");
+
+			// The call is synchronous, so the temp file stays in place while PrintPage loads it.
+			printed = Print(new PrintOptions
+			{
+				Landscape = job.Landscape,
+				PaperName = job.PaperName,
+				PrinterName = job.PrinterName,
+				FilePath = tempFilePath,
+				Copies = job.Copies
+			}, logger);
 		}
-		catch (Exception e)
+		finally
 		{
-			logger.LogInformation("Failed to clean up!");
+			try
+			{
+				// A failed delete is logged and ignored, so cleanup never fails the job. It runs
+				// when the job fails too.
+				File.Delete(tempFilePath);
+			}
+			catch (Exception e)
+			{
+				logger.LogInformation("Failed to clean up!");
+			}
 		}
 
+		// A page that could not be drawn fails the job, so it is not reported as completed.
+		if (!printed) throw new InvalidOperationException("The print job's page could not be drawn");
 		logger.LogInformation("Print Job Completed!");
 	}
 }
