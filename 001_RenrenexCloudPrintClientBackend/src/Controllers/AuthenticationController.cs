@@ -69,7 +69,7 @@ namespace Renrenex.CloudPrint.Client.Backend.Controllers {
                 this._logger.LogError(ex, "Unexpected error while opening login link");
                 // Opening the browser failed, so the caller gets 418 with the message, which tells
                 // this apart from other errors.
-                return this.StatusCode(418, "Unexpected error occurred while trying to open login link: " + ex.Message);
+                return this.StatusCode(StatusCodes.Status418ImATeapot, "Unexpected error occurred while trying to open login link: " + ex.Message);
             }
             
             return this.Ok();
@@ -152,7 +152,7 @@ namespace Renrenex.CloudPrint.Client.Backend.Controllers {
             // The redirect URI and the code verifier must match the values used to build the
             // authorize URL. Without discovery there is no token endpoint, and the request fails
             // through the IsError branch.
-            using var clientCredentialsTokenRequest = new AuthorizationCodeTokenRequest {
+            using var tokenRequest = new AuthorizationCodeTokenRequest {
                 Address = discovery?.TokenEndpoint,
                 ClientId = AuthenticationHelper.ClientId,
                 RedirectUri = this._cloudPrintClientOptions.CloudPrintBackendApiUrl + "/callback",
@@ -162,7 +162,7 @@ namespace Renrenex.CloudPrint.Client.Backend.Controllers {
             };
             
             using var httpClient = this._httpClientFactory.CreateClient();
-            var response = await httpClient.RequestAuthorizationCodeTokenAsync(clientCredentialsTokenRequest);
+            var response = await httpClient.RequestAuthorizationCodeTokenAsync(tokenRequest);
 
             if (response.IsError) {
                 this._logger.LogWarning("Token request failed: {Error} {Description}", response.Error, response.ErrorDescription);

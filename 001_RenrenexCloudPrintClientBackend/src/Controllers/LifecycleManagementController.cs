@@ -61,7 +61,7 @@ namespace Renrenex.CloudPrint.Client.Backend.Controllers {
             if (!await this._connectivityHelper.IsConnectedAsync()) {
                 this._logger.LogWarning("No internet connection detected, cannot reconnect right now");
                 TauriHelper.EmitTauriEvent(TauriIPCEvent.Offline);
-                return this.StatusCode(503, "No internet connection detected.");
+                return this.StatusCode(StatusCodes.Status503ServiceUnavailable, "No internet connection detected.");
             }
             
             try {

@@ -129,18 +129,18 @@ public sealed class PrintLib
 		
 		// In landscape, the PrintableArea X/Y and Width/Height are read swapped against portrait:
 		// Left comes from Y, Top from X, and Right and Bottom use Height and Width against Bounds.
-		bool orientLsp = ps.Landscape;
-		float explicitTop = orientLsp ? ps.PrintableArea.Y : ps.PrintableArea.X;
-		float explicitLeft = orientLsp ? ps.PrintableArea.X : ps.PrintableArea.Y;
-		float printableWidth = orientLsp ? ps.PrintableArea.Width : ps.PrintableArea.Height;
-		float printableHeight = orientLsp ? ps.PrintableArea.Height : ps.PrintableArea.Width;
-		int explicitRight = (int)Math.Ceiling(ps.Bounds.Width - printableHeight - explicitTop);
-		int explicitBottom = (int)Math.Ceiling(ps.Bounds.Height - printableWidth - explicitLeft);
+		bool isLandscape = ps.Landscape;
+		float explicitLeft = isLandscape ? ps.PrintableArea.Y : ps.PrintableArea.X;
+		float explicitTop = isLandscape ? ps.PrintableArea.X : ps.PrintableArea.Y;
+		float printableHeight = isLandscape ? ps.PrintableArea.Width : ps.PrintableArea.Height;
+		float printableWidth = isLandscape ? ps.PrintableArea.Height : ps.PrintableArea.Width;
+		int explicitRight = (int)Math.Ceiling(ps.Bounds.Width - printableWidth - explicitLeft);
+		int explicitBottom = (int)Math.Ceiling(ps.Bounds.Height - printableHeight - explicitTop);
 		return new Margins
 		{
-			Left = (int)Math.Ceiling(explicitTop),
+			Left = (int)Math.Ceiling(explicitLeft),
 			Right = explicitRight,
-			Top = (int)Math.Ceiling(explicitLeft),
+			Top = (int)Math.Ceiling(explicitTop),
 			Bottom = explicitBottom
 		};
 	}
