@@ -147,8 +147,7 @@ namespace Renrenex.Json
                 // Unwrap the values
                 if (subset.IsSingle)
                 {
-                    var ret = Activator.CreateInstance(type, true, subset);
-                    return ret;
+                    return Activator.CreateInstance(type, true, subset);
                 }
                 else
                 {

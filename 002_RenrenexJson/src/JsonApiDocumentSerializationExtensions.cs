@@ -123,7 +123,7 @@ namespace Renrenex.Json
 
             // Subsets already present as root data are skipped so a resource never appears in both
             // data and included.
-            var nonIdentifierRootDatas = new HashSet<IObjectSubset>(rootData.Select(x => x.Source));
+            var rootSubsets = new HashSet<IObjectSubset>(rootData.Select(x => x.Source));
 
             var toSerialize = new Queue<IObjectSubset>();
 
@@ -136,7 +136,7 @@ namespace Renrenex.Json
                 var current = toSerialize.Dequeue();
                 // This matches by the comparer of the subset type, so a different subset for the
                 // same type and id as a root item can still be included.
-                if (nonIdentifierRootDatas.Contains(current)) continue;
+                if (rootSubsets.Contains(current)) continue;
 
                 var serializedCurrent = SerializeSubset(current, settings);
 
@@ -152,9 +152,7 @@ namespace Renrenex.Json
                     toSerialize.Enqueue(nested);
             }
 
-            var toReturn = uniqueIncludedResources.ToList();
-
-            return toReturn;
+            return uniqueIncludedResources.ToList();
         }
 
         /// <summary>
@@ -163,20 +161,20 @@ namespace Renrenex.Json
         /// </summary>
         public static Resource SerializeSubset(IObjectSubset source, JsonApiSerializationSettings settings)
         {
-            var r = source.FullType;
-            var ra = r.GetResourceAttribute();
+            var fullType = source.FullType;
+            var resourceAttribute = fullType.GetResourceAttribute();
 
             // With the check turned off, a missing attribute falls back to the pluralized class
             // name for the type.
-            if (ra == null && settings.ThrowsErrorOnMissingResourceAttribute) throw new UnknownResourceTypeException();
+            if (resourceAttribute == null && settings.ThrowsErrorOnMissingResourceAttribute) throw new UnknownResourceTypeException();
 
-            var id = r.GetIdProperty();
+            var idProperty = fullType.GetIdProperty();
 
             // An id property named after the type, such as OrderId on Order, takes precedence over
             // a plain Id.
-            var idString = id == null ? null : source.Attributes.GetWithDefault(id.Name)?.ToString();
+            var idString = idProperty == null ? null : source.Attributes.GetWithDefault(idProperty.Name)?.ToString();
 
-            if (string.IsNullOrEmpty(idString)&& settings.ThrowsErrorOnMissingId) throw new InvalidOperationException($"Cannot serialize {r.Name} object without an Id.");
+            if (string.IsNullOrEmpty(idString)&& settings.ThrowsErrorOnMissingId) throw new InvalidOperationException($"Cannot serialize {fullType.Name} object without an Id.");
 
             // Maps each relationship name to its foreign-key attribute name, e.g. "Customer" to
             // "CustomerId".
@@ -190,16 +188,15 @@ namespace Renrenex.Json
                 .Where(kv => source.Attributes.ContainsKey(kv.Value) && source.Relationships.ContainsKey(kv.Key));
             foreach (var selfContradiction in possibleSelfContradictions)
             {
-                var id1 = source.Attributes[selfContradiction.Value];
-                var rsss = source.Relationships[selfContradiction.Key].FirstOrDefault();
+                var foreignKeyValue = source.Attributes[selfContradiction.Value];
+                var relatedSubset = source.Relationships[selfContradiction.Key].FirstOrDefault();
                 // A null on either side is not treated as a contradiction.
-                if (rsss == null || id1 == null) continue;
-                var r2 = rsss.FullType;
+                if (relatedSubset == null || foreignKeyValue == null) continue;
 
-                var id2 = r2.GetIdProperty();
-                var id2Value = rsss.Attributes.GetWithDefault(id2.Name);
+                var relatedIdProperty = relatedSubset.FullType.GetIdProperty();
+                var relatedIdValue = relatedSubset.Attributes.GetWithDefault(relatedIdProperty.Name);
                 // Uses object equality, so an int 5 and a long 5 count as different and throw.
-                if (!Equals(id2Value, id1))
+                if (!Equals(relatedIdValue, foreignKeyValue))
                 {
                     throw new InvalidOperationException($"Contradiction between {selfContradiction.Value} and {selfContradiction.Key}.Id");
                 }
@@ -207,25 +204,23 @@ namespace Renrenex.Json
 
             // Attributes exclude the id, any relationship foreign keys and JsonIgnore properties;
             // their keys are compared case-insensitively after camel-casing.
-            var toReturn = new Resource
+            return new Resource
             {
-                Type = r.GetResourceType(),
+                Type = fullType.GetResourceType(),
                 Id = idString,
                 Meta = (source.Meta?.Count ?? 0) > 0
                     ? new Dictionary<string, object>(source.Meta, StringComparer.OrdinalIgnoreCase)
                     : null,
                 Attributes = source.Attributes
-                    .Where(x => id == null || x.Key != id.Name)
+                    .Where(x => idProperty == null || x.Key != idProperty.Name)
                     .Where(x => !potentialRelationshipIdNames.Contains(x.Key))
-                    .Where(x => !r.HasJsonIgnore(x.Key))
+                    .Where(x => !fullType.HasJsonIgnore(x.Key))
                     .ToDictionary(x => x.Key.ToCamelCase(), x => x.Value, StringComparer.OrdinalIgnoreCase),
                 Relationships = SerializeRelationships(source, source.AllRelationships
                     .Where(r => source.Attributes.ContainsKey(relationshipNameToRelationshipId[r])
                         && !source.Relationships.ContainsKey(r))
-                    .ToDictionary(r => r, rName => r.GetAttributeSingularType(rName)))
+                    .ToDictionary(r => r, rName => fullType.GetAttributeSingularType(rName)))
             };
-
-            return toReturn;
         }
 
         /// <summary>
