@@ -44,17 +44,17 @@ namespace Renrenex.Json
             {
                 // Only a target of exactly List<T> takes this path; an array aimed at T[] or
                 // another collection type is deserialized whole by the next case.
-                case JsonElement input_json when input_json.ValueKind == JsonValueKind.Array &&
-                                                 targetType.IsGenericType &&
-                                                 targetType.GetGenericTypeDefinition() == typeof(List<>):
+                case JsonElement jsonArray when jsonArray.ValueKind == JsonValueKind.Array &&
+                                                targetType.IsGenericType &&
+                                                targetType.GetGenericTypeDefinition() == typeof(List<>):
                     {
                         var innerType = targetType.GetGenericArguments()[0];
-                        var list_items = input_json.EnumerateArray().ToList();
+                        var listItems = jsonArray.EnumerateArray().ToList();
                         // The empty list is created from the target type and cast to the
                         // non-generic IList so that Add accepts the boxed results of the recursive
                         // calls.
                         var list = (IList)Activator.CreateInstance(targetType);
-                        foreach (JsonElement item in list_items)
+                        foreach (JsonElement item in listItems)
                         {
                             // Each element is converted with the element type, so a nested
                             // List<List<int>> is rebuilt one level per recursion.
@@ -67,16 +67,15 @@ namespace Renrenex.Json
                 // Scalars and objects are re-read from their raw JSON text, so a JSON string aimed
                 // at a Guid goes through the serializer's converters and not through the string
                 // cases below.
-                case JsonElement input_json:
+                case JsonElement jsonElement:
                     // This is some scalar type, maybe object?
-                    JsonElement j = input_json;
                     try
                     {
-                        return JsonSerializer.Deserialize(j.GetRawText(), targetType, MicrosoftJsonApiOptions.Options);
+                        return JsonSerializer.Deserialize(jsonElement.GetRawText(), targetType, MicrosoftJsonApiOptions.Options);
                     }
                     catch (JsonException e)
                     {
-                        throw new JsonException("JSON value '" + j.GetRawText() + "' could not be converted to " + targetType.Name, e);
+                        throw new JsonException("JSON value '" + jsonElement.GetRawText() + "' could not be converted to " + targetType.Name, e);
                     }
 
                 // An empty string gives null. Otherwise the string is converted to the underlying
@@ -86,54 +85,49 @@ namespace Renrenex.Json
                     // Handle nullable strings (e.g., from HttpContext.Request.Query[name])
                     return string.IsNullOrEmpty(s) ? null : Convert(input, targetType.GetGenericArguments()[0]);
 
-                case string input_str when targetType == typeof(Guid):
-                    var guid_str = input_str;
+                case string guidString when targetType == typeof(Guid):
                     // An empty string returns null here instead of raising a parse error.
-                    if (guid_str == "")
+                    if (guidString == "")
                     {
                         return null;
                     }
                     try
                     {
-                        return Guid.Parse(guid_str);
+                        return Guid.Parse(guidString);
                     }
                     catch (FormatException e)
                     {
-                        throw new JsonException("JSON value '" + guid_str + "' could not be converted to GUID", e);
+                        throw new JsonException("JSON value '" + guidString + "' could not be converted to GUID", e);
                     }
 
-                case string input_str when targetType == typeof(DateTime):
-                    var dateTimeStr = input_str;
+                case string dateTimeString when targetType == typeof(DateTime):
                     try
                     {
                         // DateTime.Parse follows the current thread culture, so the reading of an
                         // ambiguous day and month order depends on it.
-                        return DateTime.Parse(dateTimeStr);
+                        return DateTime.Parse(dateTimeString);
                     }
                     catch (FormatException e)
                     {
-                        throw new JsonException("JSON value '" + dateTimeStr + "' could not be converted to DateTime", e);
+                        throw new JsonException("JSON value '" + dateTimeString + "' could not be converted to DateTime", e);
                     }
 
-                case string input_str when targetType == typeof(DateTimeOffset):
-                    var dateTimeOffsetStr = input_str;
+                case string dateTimeOffsetString when targetType == typeof(DateTimeOffset):
                     try
                     {
-                        return DateTimeOffset.Parse(dateTimeOffsetStr);
+                        return DateTimeOffset.Parse(dateTimeOffsetString);
                     }
                     catch (FormatException e)
                     {
-                        throw new JsonException("JSON value '" + dateTimeOffsetStr + "' could not be converted to DateTimeOffset", e);
+                        throw new JsonException("JSON value '" + dateTimeOffsetString + "' could not be converted to DateTimeOffset", e);
                     }
 
-                case string input_str when targetType.IsEnum:
-                    var eventString = input_str;
-
+                case string enumString when targetType.IsEnum:
                     // A RenrenexEnumConverter closed over the target enum is built by reflection
                     // on every call and maps the incoming name to the member name before parsing.
-                    var eventConverter = Activator.CreateInstance(typeof(RenrenexEnumConverter<>).MakeGenericType(targetType)) as IEnumConverter;
+                    var enumConverter = Activator.CreateInstance(typeof(RenrenexEnumConverter<>).MakeGenericType(targetType)) as IEnumConverter;
 
-                    var normalName = eventConverter.FriendlyToNormalName(eventString);
+                    var normalName = enumConverter.FriendlyToNormalName(enumString);
 
                     // Only overflow and argument errors from Enum.Parse are wrapped; any other
                     // exception propagates unchanged.
@@ -145,26 +139,22 @@ namespace Renrenex.Json
                     }
                     catch (Exception ex) when (ex is OverflowException || ex is ArgumentException)
                     {
-                        throw new JsonException("JSON value '" + eventString + "' could not be converted to " + targetType.Name, ex);
+                        throw new JsonException("JSON value '" + enumString + "' could not be converted to " + targetType.Name, ex);
                     }
 
-                case string input_str when targetType == typeof(byte[]):
-                    var str = input_str;
-                    return TimestampHelper.FromTimestampString(str);
+                case string timestampString when targetType == typeof(byte[]):
+                    return TimestampHelper.FromTimestampString(timestampString);
 
-                case string input_str when targetType == typeof(RowVersion):
-                    var concurrencyStr = input_str;
-                    return RowVersion.Create(concurrencyStr);
+                case string rowVersionString when targetType == typeof(RowVersion):
+                    return RowVersion.Create(rowVersionString);
 
                 default:
 
                     try
                     {
                         // For a non-nullable target, GetUnderlyingType returns null, so none of
-                        // these four checks match. The "is var" pattern always succeeds, which
-                        // leaves the equality as the real test.
-                        if (Nullable.GetUnderlyingType(targetType) is var type1 &&
-                            type1 == typeof(int))
+                        // these four checks match.
+                        if (Nullable.GetUnderlyingType(targetType) == typeof(int))
                         {
                             // System.Convert lets a boxed long or double be narrowed into the
                             // nullable target; for example, a long 7 aimed at int? becomes 7, and
@@ -172,22 +162,19 @@ namespace Renrenex.Json
                             return Activator.CreateInstance(typeof(Nullable<>).MakeGenericType(typeof(int)), System.Convert.ToInt32(input));
                         }
 
-                        if (Nullable.GetUnderlyingType(targetType) is var type2 &&
-                            type2 == typeof(long))
+                        if (Nullable.GetUnderlyingType(targetType) == typeof(long))
                         {
                             return Activator.CreateInstance(typeof(Nullable<>).MakeGenericType(typeof(long)), System.Convert.ToInt64(input));
                         }
 
-                        if (Nullable.GetUnderlyingType(targetType) is var type3 &&
-                            type3 == typeof(decimal))
+                        if (Nullable.GetUnderlyingType(targetType) == typeof(decimal))
                         {
                             return Activator.CreateInstance(typeof(Nullable<>).MakeGenericType(typeof(decimal)), System.Convert.ToDecimal(input));
                         }
 
                         // Any other nullable target is accepted only when the input already has
                         // its exact underlying type, and the input is then wrapped as it is.
-                        if (Nullable.GetUnderlyingType(targetType) is var type4 &&
-                            type4 == input.GetType())
+                        if (Nullable.GetUnderlyingType(targetType) == input.GetType())
                         {
                             return Activator.CreateInstance(typeof(Nullable<>).MakeGenericType(input.GetType()), input);
                         }
