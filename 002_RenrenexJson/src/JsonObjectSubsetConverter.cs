@@ -176,13 +176,13 @@ namespace Renrenex.Json
 			var jsonNamingPolicy = JsonNamingPolicy.CamelCase;
 
 			// add id first, using preferred conventions
-			var propInfos = ResourceHelper.GetIdProperty(subset.FullType);
-			if (propInfos != null && subset.Attributes.TryGetValue(propInfos.Name, out var idValue))
-				rv[jsonNamingPolicy.ConvertName(propInfos.Name)] = idValue;
+			var idProperty = ResourceHelper.GetIdProperty(subset.FullType);
+			if (idProperty != null && subset.Attributes.TryGetValue(idProperty.Name, out var idValue))
+				rv[jsonNamingPolicy.ConvertName(idProperty.Name)] = idValue;
 
 			// add remaining attributes followed by relationships, ordered alphabetically
 			foreach (var attribute in subset.Attributes
-				.Where(x => !StringComparer.OrdinalIgnoreCase.Equals(x.Key, propInfos?.Name))
+				.Where(x => !StringComparer.OrdinalIgnoreCase.Equals(x.Key, idProperty?.Name))
 				.OrderBy(x => x.Key))
 				rv[jsonNamingPolicy.ConvertName(attribute.Key)] = attribute.Value;
 

@@ -19,9 +19,9 @@ namespace Renrenex.Json
 			if (reader.TokenType == JsonTokenType.String)
 			{
 				var memory = reader.HasValueSequence ? (ReadOnlySpan<byte>)reader.ValueSequence.ToArray() : reader.ValueSpan;
-				if (Utf8Parser.TryParse(memory, out decimal utf8, out int bytesConsumed) &&
+				if (Utf8Parser.TryParse(memory, out decimal value, out int bytesConsumed) &&
 					memory.Length == bytesConsumed)
-					return utf8;
+					return value;
 				else
 					throw new FormatException($"Error parsing decimal '{reader.GetString()}' from JSON");
 			}

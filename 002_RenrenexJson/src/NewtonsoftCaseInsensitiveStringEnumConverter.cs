@@ -98,11 +98,11 @@ namespace Renrenex.Json
                     case JsonToken.Integer:
                         // The number is converted to the enum's underlying type first, because
                         // IsDefined rejects a value of another integral type.
-                        var boolValue = Convert.ChangeType(
+                        var underlyingValue = Convert.ChangeType(
                             reader.Value,
                             Enum.GetUnderlyingType(t ?? throw new JsonReaderException($"Unexpected null type at path {reader.Path}.")))
                                     ?? throw new JsonException($"Unexpected null value at path {reader.Path}.");
-                        if (!Enum.IsDefined(t ?? throw new JsonReaderException($"Unexpected null type at path {reader.Path}."), boolValue))
+                        if (!Enum.IsDefined(t ?? throw new JsonReaderException($"Unexpected null type at path {reader.Path}."), underlyingValue))
                             throw new JsonReaderException(string.Format(
                                                                      "Integer value {0} is not defined in enum '{1}' at path {2}.",
                                                                      reader.Value, t, reader.Path));

@@ -254,12 +254,12 @@ namespace Renrenex.Json
 				object attributeValue = attribute.Value;
 				// Every attribute must map to a property. An unknown name throws, and properties
 				// set before it stay set.
-				var relationshipProperty = ReflectionHelper.GetRunTimePropertyCaseInsensitive(subset.FullType, attributeKey) ?? throw new InvalidOperationException("Property " + attributeKey + " missing");
-				var originalValue = relationshipProperty.GetValue(inputObject);
-				relationshipProperty.SetValue(inputObject, attributeValue);
+				var attributeProperty = ReflectionHelper.GetRunTimePropertyCaseInsensitive(subset.FullType, attributeKey) ?? throw new InvalidOperationException("Property " + attributeKey + " missing");
+				var originalValue = attributeProperty.GetValue(inputObject);
+				attributeProperty.SetValue(inputObject, attributeValue);
 				// Reads the value back instead of comparing it with the input, so a setter that
 				// normalizes the value is compared on what it stored.
-				var newValue = relationshipProperty.GetValue(inputObject);
+				var newValue = attributeProperty.GetValue(inputObject);
 				if (!Equals(originalValue, newValue) && !BypassHack(attributeKey, originalValue, newValue, subset.FullType)) hasChanges = true;
 			}
 

@@ -50,8 +50,8 @@ namespace Renrenex.Json
         {
             // Roots that reference each other share the cache, so the later root may be returned
             // as the subset already built while handling the earlier one.
-            foreach (var b in _rootObjects){
-                BuildSubset(b.Item1, b.Item2, _blueprints, _constructedSubsets);
+            foreach (var rootObject in _rootObjects){
+                BuildSubset(rootObject.Item1, rootObject.Item2, _blueprints, _constructedSubsets);
             }
 
             return _constructedSubsets;
@@ -104,13 +104,13 @@ namespace Renrenex.Json
                             // For value types the default, for example 0 for an int key, counts as
                             // no key and produces no stub; reference-type keys only need to be
                             // non-null.
-                            var isDefaultValueType = id.GetType().GetTypeInfo().IsValueType ? Activator.CreateInstance(id.GetType()) : null;
-                            if (!Equals(id, isDefaultValueType))
+                            var defaultValue = id.GetType().GetTypeInfo().IsValueType ? Activator.CreateInstance(id.GetType()) : null;
+                            if (!Equals(id, defaultValue))
                             {
                                 var subsetStubType = typeof(ObjectSubset<>).MakeGenericType(new[] {relatedTargetType});
                                 subset = (IObjectSubset)Activator.CreateInstance(subsetStubType);
-                                var id2 = ResourceHelper.GetIdProperty(subset.FullType);
-                                if (id2 != null) subset.SetAttribute(id2.Name, id);
+                                var idProperty = ResourceHelper.GetIdProperty(subset.FullType);
+                                if (idProperty != null) subset.SetAttribute(idProperty.Name, id);
                             }
                         }
                     }

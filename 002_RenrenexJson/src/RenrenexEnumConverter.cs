@@ -35,7 +35,7 @@ namespace Renrenex.Json
         public static Dictionary<T, string> FriendlyNameMap => _friendlyNameMap ?? (_friendlyNameMap = CreateFriendlyNameMap());
         private static Dictionary<string, string> CreateFriendlyToNormalNameMap()
         {
-            var toret = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            var map = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             var fields = typeof(T).GetRuntimeFields();
             foreach (var field in fields)
             {
@@ -46,13 +46,13 @@ namespace Renrenex.Json
                     .Select(x => x.Value)
                     .SingleOrDefault() ?? field.Name;
 
-                toret.Add(resultName, field.Name);
+                map.Add(resultName, field.Name);
             }
-            return toret;
+            return map;
         }
         private static Dictionary<T, string> CreateFriendlyNameMap()
         {
-            var toret = new Dictionary<T, string>();
+            var map = new Dictionary<T, string>();
             foreach (T item in Enum.GetValues(typeof(T)).Cast<T>())
             {
                 var field = typeof(T).GetRuntimeField(item.ToString());
@@ -62,15 +62,14 @@ namespace Renrenex.Json
                     .SingleOrDefault().ToCamelCase() ?? field.Name.ToCamelCase();
 
                 // Members that share a value appear once per member, and the first one is kept.
-                toret.TryAdd(item, resultName);
+                map.TryAdd(item, resultName);
             }
-            return toret;
+            return map;
         }
 
         public string FriendlyToNormalName(string friendlyName)
         {
-            var dict = FriendlyToNormalNameMap;
-            return dict.GetWithDefault(friendlyName, friendlyName);
+            return FriendlyToNormalNameMap.GetWithDefault(friendlyName, friendlyName);
         }
 
         public override T Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)

@@ -36,11 +36,11 @@ namespace Renrenex.Json
         {
             return GetResourceTypeCache.GetOrAdd(sourceType, t =>
             {
-                var rattr = t.GetTypeInfo().GetCustomAttribute<ResourceAttribute>();
+                var resourceAttribute = t.GetTypeInfo().GetCustomAttribute<ResourceAttribute>();
 
                 // Without an explicit resource type the name is pluralized and camel-cased, e.g.
                 // "OrderItem" becomes "orderItems".
-                return (rattr?.ResourceType ?? t.Name.Pluralize()).ToCamelCase();
+                return (resourceAttribute?.ResourceType ?? t.Name.Pluralize()).ToCamelCase();
             });
         }
 

@@ -47,8 +47,7 @@ namespace Renrenex.Json
             {
                 if (list.Count == 1)
                 {
-                    var sopList = list[0];
-                    serializer.Serialize(writer, sopList);
+                    serializer.Serialize(writer, list[0]);
                 }
                 else
                 {

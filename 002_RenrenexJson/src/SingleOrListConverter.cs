@@ -45,25 +45,25 @@ namespace Renrenex.Json
         {
             var innerType = objectType.GenericTypeArguments[0];
             var listType = typeof(List<>).MakeGenericType(innerType);
-            var sopType = typeof(SingleOrList<>).MakeGenericType(innerType);
+            var singleOrListType = typeof(SingleOrList<>).MakeGenericType(innerType);
 
             var token = JToken.Load(reader);
             if (token.Type == JTokenType.Array)
             {
-                var l = token.ToObject(listType, serializer);
+                var list = token.ToObject(listType, serializer);
                 // The first constructor argument false marks the result as a list.
-                return Activator.CreateInstance(sopType, new object[]
+                return Activator.CreateInstance(singleOrListType, new object[]
                 {
                     false,
-                    l
+                    list
                 });
             }
 
             // A bare value becomes a single-mode SingleOrList holding exactly that one item.
-            var sop = (ISingleOrList) Activator.CreateInstance(sopType, new object[] { true });
+            var singleOrList = (ISingleOrList) Activator.CreateInstance(singleOrListType, new object[] { true });
             var val = token.ToObject(innerType, serializer);
-            sop.Add(val);
-            return sop;
+            singleOrList.Add(val);
+            return singleOrList;
         }
 
         public override bool CanConvert(Type objectType)
