@@ -45,7 +45,7 @@ namespace Renrenex.Json
 					Id = "malformed-request-json",
 					Title = "Malformed Request JSON",
 					Detail = ex.Message,
-					Status = 400
+					Status = StatusCodes.Status400BadRequest
 				});
 			}
 
@@ -70,7 +70,7 @@ namespace Renrenex.Json
 					Id = "malformed-request-json-body",
 					Title = "Malformed Request JSON Body",
 					Detail = ex.Message,
-					Status = 400
+					Status = StatusCodes.Status400BadRequest
 				});
 			}
 		}

@@ -225,12 +225,10 @@ namespace Renrenex.Json
             // The sequence is enumerated three times, so a lazy source must give the same
             // instances each time or the final lookup fails.
             foreach (var anon in anonymouses) subsetBuilder.Add(fullType, anon);
-            var subset = subsetBuilder.Build();
+            var subsets = subsetBuilder.Build();
 
             // Output order follows the input order, not the order of the builder's cache.
-            var result = anonymouses.Select(x => subset[x]).ToList();
-
-            return result;
+            return anonymouses.Select(x => subsets[x]).ToList();
         }
 
         public static IObjectSubset Build(Type fullType, object source, Dictionary<Type, Blueprint> blueprints)

@@ -24,8 +24,7 @@ public class ObjectSubsetHelper
 		}
 
 		// The cast holds because the predicate only admitted subsets whose FullType is TSdk.
-		var output = filtered.Cast<ObjectSubset<TSdk>>().ToList();
-		return output;
+		return filtered.Cast<ObjectSubset<TSdk>>().ToList();
 	}
 
 	public static List<IObjectSubset> GetAllSubsets(IEnumerable<IObjectSubset> rootObjects)

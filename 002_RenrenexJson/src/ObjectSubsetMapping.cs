@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using Microsoft.AspNetCore.Http;
 using Renrenex.inFlow.Sdk;
 using Renrenex.LanguageExtensions;
 using Strilanc.Value;
@@ -167,8 +168,7 @@ namespace Renrenex.Json
         /// </summary>
         public ObjectSubsetMapping<TSource, TTarget> UnmappedAttributes(params System.Linq.Expressions.Expression<Func<TTarget, object>>[] targetPropertyExpressions)
         {
-            var result = this;
-            return targetPropertyExpressions.Aggregate(result, (current, e) => current.UnmappedAttribute(e));
+            return targetPropertyExpressions.Aggregate(this, (current, e) => current.UnmappedAttribute(e));
         }
 
         public ObjectSubsetMapping<TSource, TTarget> UnmappedAttribute<TTargetProperty>(System.Linq.Expressions.Expression<Func<TTarget, TTargetProperty>> targetPropertyExpression)
@@ -307,7 +307,7 @@ namespace Renrenex.Json
                             {
                                 Id = "invalid_attribute_value",
                                 Title = $"Invalid value for '{sourceAttribute.Key}'.",
-                                Status = 400
+                                Status = StatusCodes.Status400BadRequest
                             }
                         });
                     }

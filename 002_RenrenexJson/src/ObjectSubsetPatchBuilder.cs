@@ -14,8 +14,7 @@ namespace Renrenex.Json
             // Round-trips through JSON, so members the options do not serialize are missing from
             // the clone.
             var json = JsonSerializer.Serialize(obj, MicrosoftJsonApiOptions.Options);
-            var clone = JsonSerializer.Deserialize<T>(json, MicrosoftJsonApiOptions.Options);
-            return clone;
+            return JsonSerializer.Deserialize<T>(json, MicrosoftJsonApiOptions.Options);
         }
 
         public static ObjectSubsetPatch<T> Diff<T>(T before, T after) where T : class
