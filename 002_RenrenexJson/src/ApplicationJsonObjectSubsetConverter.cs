@@ -202,9 +202,9 @@ namespace Renrenex.Json
                 output[r.Key] = r.Value;
             }
 
-            if (subset is IObjectSubsetPatch ospOnly)
+            if (subset is IObjectSubsetPatch subsetPatch)
             {
-                foreach (var r in ospOnly.RelationshipPatches.OrderBy(x => x.Key))
+                foreach (var r in subsetPatch.RelationshipPatches.OrderBy(x => x.Key))
                 {
                     // Empty patch parts are left out, so a patch with nothing in it is written as
                     // an empty object.

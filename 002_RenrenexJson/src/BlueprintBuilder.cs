@@ -47,7 +47,7 @@ namespace Renrenex.Json
 
             var validProperties = GetValidProperties(_strategy, type, useFields);
 
-            SetAlls(blueprint, validProperties);
+            SetAllAttributesAndRelationships(blueprint, validProperties);
 
             // Names are matched case-insensitively, so "Name" and "name" in the request both
             // select the Name attribute; unknown names are silently ignored here.
@@ -152,7 +152,7 @@ namespace Renrenex.Json
 
             var validProperties = GetValidProperties(_strategy, type, useFields);
 
-            SetAlls(blueprint, validProperties);
+            SetAllAttributesAndRelationships(blueprint, validProperties);
 
             blueprint.IncludedRelationships = new Dictionary<string, BlueprintRelationshipInfo>(StringComparer.OrdinalIgnoreCase);
 
@@ -226,7 +226,7 @@ namespace Renrenex.Json
             );
         }
 
-        private void SetAlls(Blueprint blueprint, List<NameAndType> validProperties)
+        private void SetAllAttributesAndRelationships(Blueprint blueprint, List<NameAndType> validProperties)
         {
             // Dictionary keys come from member names, so two members differing only by case would
             // throw on this case-insensitive dictionary.
